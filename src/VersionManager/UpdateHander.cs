@@ -208,26 +208,28 @@ namespace ObnoRo.VersionManager
                     destinationRoot += Path.DirectorySeparatorChar;
                 }
 
-                var archive = ZipFile.OpenRead(zipfile);
-                foreach (var entry in archive.Entries.OrderBy(a => a.Length))
+                using (var archive = ZipFile.OpenRead(zipfile))
                 {
-                    var destination = Path.GetFullPath(Path.Combine(destinationDirectory, entry.FullName));
-                    if (!destination.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
+                    foreach (var entry in archive.Entries.OrderBy(a => a.Length))
                     {
-                        throw new IOException("Archive entry " + entry.FullName + " lies outside the extraction directory.");
-                    }
-                    if (string.IsNullOrWhiteSpace(entry.Name))
-                    {
-                        Directory.CreateDirectory(destination);
-                        Log("Extract directory" + entry.FullName);
-                    }
-                    else
-                    {
-                        Log("Extract file" + entry.FullName);
-                        using (var entryStream = entry.Open())
-                        using (var file = File.Create(destination))
+                        var destination = Path.GetFullPath(Path.Combine(destinationDirectory, entry.FullName));
+                        if (!destination.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
                         {
-                            entryStream.CopyTo(file);
+                            throw new IOException("Archive entry " + entry.FullName + " lies outside the extraction directory.");
+                        }
+                        if (string.IsNullOrWhiteSpace(entry.Name))
+                        {
+                            Directory.CreateDirectory(destination);
+                            Log("Extract directory" + entry.FullName);
+                        }
+                        else
+                        {
+                            Log("Extract file" + entry.FullName);
+                            using (var entryStream = entry.Open())
+                            using (var file = File.Create(destination))
+                            {
+                                entryStream.CopyTo(file);
+                            }
                         }
                     }
                 }
