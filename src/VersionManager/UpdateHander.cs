@@ -133,16 +133,17 @@ namespace ObnoRo.VersionManager
         private bool IsNewVersionAvailable()
         {
             string packageFile = Path.Combine(SyncDirectory, "versions.zip");
+            string versionsLink = Configuration.Configuration.Read("VersionsLink", DropboxVersionLnk);
 
             Log("Downloading information about available versions.");
             try
             {
-                DownloadFileFromDropbox(DropboxVersionLnk, packageFile);
+                DownloadFileFromDropbox(versionsLink, packageFile);
             }
             catch (DownloadFailedException)
             {
                 throw new ArgumentException("Can't download information about new versions." + Environment.NewLine +
-                    "Try downloading this file using your browser: " + DropboxVersionLnk + Environment.NewLine +
+                    "Try downloading this file using your browser: " + versionsLink + Environment.NewLine +
                     "If it failed than it could be either your internet connection problem or temporary problem with the Dropbox." + Environment.NewLine +
                     "If you can download the file in your browser it could be problem with firewall settings of your computer.");
             }
