@@ -226,6 +226,7 @@ namespace ObnoRo.VersionManager
                         else
                         {
                             Log("Extract file" + entry.FullName);
+                            Directory.CreateDirectory(Path.GetDirectoryName(destination));
                             using (var entryStream = entry.Open())
                             using (var file = File.Create(destination))
                             {

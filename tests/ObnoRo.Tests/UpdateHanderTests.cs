@@ -94,7 +94,7 @@ namespace ObnoRo.Tests
             Installed("odir/x.txt", "old", "a_old.txt", "mine", "d.txt", "old", "ddir/y.txt", "old");
             Zip("versions.zip", "version.txt", "OTHER 2.0\nLIC 1.1");
             Package("package.zip", "LIC 1.1", "O o.txt\nO odir\n\nA a_old.txt\nA a_new.txt\nD d.txt\nD ddir",
-                "pkg/o.txt", "new", "pkg/odir/", null, "pkg/odir/x.txt", "new", "pkg/a_old.txt", "new", "pkg/a_new.txt", "new");
+                "pkg/o.txt", "new", "pkg/odir/x.txt", "new", "pkg/a_old.txt", "new", "pkg/a_new.txt", "new");
 
             Update("~/package.zip?dl=0", false);
 
