@@ -50,8 +50,6 @@ namespace ObnoRo.VersionManager
                 }
             }
 
-            Overwrite(syncedVersionFilePath, currentVersionFilePath);
-
             //update
             foreach (FileUpdateInfo updateInfo in filesToUpdate)
             {
@@ -71,6 +69,7 @@ namespace ObnoRo.VersionManager
                     Overwrite(syncedFile, userFile);
                 }
             }
+            Overwrite(syncedVersionFilePath, currentVersionFilePath);
             OnUpdateProgress("Update finished.");
         }
 

@@ -145,6 +145,7 @@ namespace ObnoRo.Tests
         [InlineData(null, "~/outside.zip", "File ../outside.txt which is listed for update lies outside the installation directory")]
         [InlineData(null, "~/absent.zip", "File absent.txt which is listed for update is not present in archive")]
         [InlineData(null, "~/evil.zip", "Problem with extracting update files.")]
+        [InlineData(null, "~/blocked.zip", "")]
         [InlineData(null, "~/nofiles.zip", "Couldn't read files information from downloaded package.")]
         [InlineData("missing.zip", "~/package.zip", "Can't download information about new versions.")]
         [InlineData("corrupt.zip", "~/package.zip", "Corrupted local version file.")]
@@ -152,6 +153,8 @@ namespace ObnoRo.Tests
         {
             Package("outside.zip", "LIC 1.1", "O ../outside.txt", "pkg/outside.txt", "new");
             Package("absent.zip", "LIC 1.1", "O o.txt\nA absent.txt", "pkg/o.txt", "new");
+            Package("blocked.zip", "LIC 1.1", "O blocked\nO o.txt", "pkg/blocked/x.txt", "new", "pkg/o.txt", "new");
+            Installed("blocked", "mine");
             Zip("evil.zip", "pkg/", null, "pkg/version.txt", "LIC 1.1", "../evil.txt", "new");
             Zip("nofiles.zip", "pkg/", null, "pkg/version.txt", "LIC 1.1", "pkg/o.txt", "new");
             Zip("corrupt.zip", "version.txt", "LIC");
