@@ -106,17 +106,23 @@ namespace ObnoRo
                 });
                 return;
             }
-            if (!Directory.Exists(InstallDir))
+            try
             {
-                Directory.CreateDirectory(InstallDir);
-            }
-            if (!Directory.Exists(Path.Combine(InstallDir, "Sync")))
-            {
+                if (!Directory.Exists(InstallDir))
+                {
+                    Directory.CreateDirectory(InstallDir);
+                }
+                if (!Directory.Exists(Path.Combine(InstallDir, "Sync")))
+                {
                 
-                Directory.CreateDirectory(Path.Combine(InstallDir, "Sync"));
+                    Directory.CreateDirectory(Path.Combine(InstallDir, "Sync"));
+                }
             }
-            // Checked again because creation is attempted without its own error handling here;
-            // this catches a Sync folder that is still absent.
+            catch (Exception)
+            {
+            }
+            // Checked again because a failed creation is caught above without a message; this
+            // reports a Sync folder that is still absent.
             if (!Directory.Exists(Path.Combine(InstallDir, "Sync")))
             {
                 Log("Couldn't create installation directory");
