@@ -53,6 +53,10 @@ namespace ObnoRo.Configuration
                 { 
                     return defaultValue;
                 }
+                finally
+                {
+                    sk1.Close();
+                }
                 
             }
         }
@@ -67,9 +71,10 @@ namespace ObnoRo.Configuration
             try
             {
                 RegistryKey rk = _baseRegistryKey;
-                RegistryKey sk1;
-                sk1 = rk.CreateSubKey(_subKey);
-                sk1.SetValue(keyName.ToUpper(), value == null ? "" : value);
+                using (RegistryKey sk1 = rk.CreateSubKey(_subKey))
+                {
+                    sk1.SetValue(keyName.ToUpper(), value == null ? "" : value);
+                }
                 return true;
             }
             catch
@@ -86,11 +91,12 @@ namespace ObnoRo.Configuration
             try
             {
                 RegistryKey rk = _baseRegistryKey;
-                RegistryKey sk1;
-                sk1 = rk.CreateSubKey(_subKey);
-                if (sk1 == null)
-                    return true;
-                sk1.DeleteValue(keyName);
+                using (RegistryKey sk1 = rk.CreateSubKey(_subKey))
+                {
+                    if (sk1 == null)
+                        return true;
+                    sk1.DeleteValue(keyName);
+                }
                 return true;
             }
             catch

@@ -81,7 +81,7 @@ namespace ObnoRo.VersionManager
             while (true)
             {
                 string[] innerFiles = Directory.EnumerateFileSystemEntries(syncDir).ToArray();
-                if (innerFiles.Length != 1)
+                if (innerFiles.Length != 1 || !Directory.Exists(innerFiles[0]))
                     break;
 
                 syncDir = innerFiles[0];
@@ -187,6 +187,10 @@ namespace ObnoRo.VersionManager
             catch (Exception)
             {
                 throw new DownloadFailedException();
+            }
+            finally
+            {
+                webClient.Dispose();
             }
         }
 

@@ -11,7 +11,7 @@ namespace ObnoRo.VersionManager
 
         public static Version ParseLine(string line)
         {
-            var splittedLine = line.Split();
+            var splittedLine = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (splittedLine.Length != 2)
             {
                 throw new ArgumentException("Not a proper version definition " + line);
@@ -30,7 +30,8 @@ namespace ObnoRo.VersionManager
 
             foreach (var lineInFile in File.ReadAllLines(path))
             {
-                versions.Add(ParseLine(lineInFile));
+                if (!String.IsNullOrWhiteSpace(lineInFile))
+                    versions.Add(ParseLine(lineInFile));
             }
             return versions;
         }
