@@ -76,7 +76,7 @@ namespace ObnoRo.VersionManager
         //every line in doesn't exist or just if the version is newwer
         public static bool RequireDownload(string installationDir, List<Version> availableVersions)
         {
-            string localVersionFilePath = Path.Combine(installationDir, "version.txt");
+            string localVersionFilePath = Path.Combine(installationDir, VersionFile);
             if (!File.Exists(localVersionFilePath))
                 return true;
 
@@ -95,8 +95,8 @@ namespace ObnoRo.VersionManager
 
         public bool RequireUpdate()
         {
-            string localVersionFilePath = Path.Combine(InstallationDir, "version.txt");
-            string downloadedVersionFilePath = Path.Combine(SyncedFolder, "version.txt");
+            string localVersionFilePath = Path.Combine(InstallationDir, VersionFile);
+            string downloadedVersionFilePath = Path.Combine(SyncedFolder, VersionFile);
             if (!File.Exists(localVersionFilePath))
                 return true;
 
