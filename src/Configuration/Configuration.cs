@@ -37,8 +37,7 @@ namespace ObnoRo.Configuration
         /// <returns>Value of the specified key if the subkey exists and the specified key exists inside subkey, otherwise null.</returns>
         public static string Read(string keyName, string defaultValue = null)
         {
-            RegistryKey rk = _baseRegistryKey;
-            RegistryKey sk1 = rk.OpenSubKey(_subKey);
+            RegistryKey sk1 = _baseRegistryKey.OpenSubKey(_subKey);
             if (sk1 == null)
             {
                 return defaultValue;
@@ -70,8 +69,7 @@ namespace ObnoRo.Configuration
         {
             try
             {
-                RegistryKey rk = _baseRegistryKey;
-                using (RegistryKey sk1 = rk.CreateSubKey(_subKey))
+                using (RegistryKey sk1 = _baseRegistryKey.CreateSubKey(_subKey))
                 {
                     sk1.SetValue(keyName.ToUpper(), value == null ? "" : value);
                 }
@@ -90,8 +88,7 @@ namespace ObnoRo.Configuration
         {
             try
             {
-                RegistryKey rk = _baseRegistryKey;
-                using (RegistryKey sk1 = rk.CreateSubKey(_subKey))
+                using (RegistryKey sk1 = _baseRegistryKey.CreateSubKey(_subKey))
                 {
                     if (sk1 == null)
                         return true;

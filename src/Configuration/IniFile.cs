@@ -27,8 +27,8 @@ namespace ObnoRo.Configuration
         public string IniReadValue(string section, string key, string defaultValue = "")
         {
             StringBuilder temp = new StringBuilder(32768);
-            int i = GetPrivateProfileString(section, key, defaultValue, temp,
-                                             32768, _path);
+            GetPrivateProfileString(section, key, defaultValue, temp,
+                                    32768, _path);
             return temp.ToString();
         }
     }
