@@ -37,15 +37,15 @@ namespace ObnoRo.Configuration
         /// <returns>Value of the specified key if the subkey exists and the specified key exists inside subkey, otherwise null.</returns>
         public static string Read(string keyName, string defaultValue = null)
         {
-            RegistryKey sk1 = _baseRegistryKey.OpenSubKey(_subKey);
-            if (sk1 == null)
+            RegistryKey key = _baseRegistryKey.OpenSubKey(_subKey);
+            if (key == null)
             {
                 return defaultValue;
             }
             else
             {
                 try { 
-                    object val = sk1.GetValue(keyName.ToUpper());
+                    object val = key.GetValue(keyName.ToUpper());
                     return val == null ? defaultValue : val.ToString();
                 }
                 catch 
@@ -54,7 +54,7 @@ namespace ObnoRo.Configuration
                 }
                 finally
                 {
-                    sk1.Close();
+                    key.Close();
                 }
                 
             }
@@ -69,9 +69,9 @@ namespace ObnoRo.Configuration
         {
             try
             {
-                using (RegistryKey sk1 = _baseRegistryKey.CreateSubKey(_subKey))
+                using (RegistryKey key = _baseRegistryKey.CreateSubKey(_subKey))
                 {
-                    sk1.SetValue(keyName.ToUpper(), value == null ? "" : value);
+                    key.SetValue(keyName.ToUpper(), value == null ? "" : value);
                 }
                 return true;
             }
@@ -88,11 +88,11 @@ namespace ObnoRo.Configuration
         {
             try
             {
-                using (RegistryKey sk1 = _baseRegistryKey.CreateSubKey(_subKey))
+                using (RegistryKey key = _baseRegistryKey.CreateSubKey(_subKey))
                 {
-                    if (sk1 == null)
+                    if (key == null)
                         return true;
-                    sk1.DeleteValue(keyName);
+                    key.DeleteValue(keyName);
                 }
                 return true;
             }
